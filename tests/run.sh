@@ -109,7 +109,7 @@ ok "uninstall keeps the folder with the unlisted file" [ "$(ls -A "$T")" = own2.
 
 fresh "refusal: a payload file that fails its hash, over an install" ""
 setup --silent; mkdir bad && cp "$B"/payload/* bad/ && echo tampered >bad/ValsaNo.exe && (cd bad && python3 -m zipfile -c ../bad.zip *)
-mcs -sdk:4.8 -nowarn:1702 -target:winexe -r:System.Windows.Forms -r:System.Drawing -r:System.IO.Compression -r:System.IO.Compression.FileSystem -r:System.Web.Extensions -r:Microsoft.CSharp -out:bad.exe -resource:bad.zip,payload.zip "$P/src/Setup.cs" "$P/stubs/Shell.cs"
+eval "$(grep '^cs=' "$P/build.sh")"; $cs -target:winexe -out:bad.exe -resource:bad.zip,payload.zip "$P/src/Setup.cs" "$P/stubs/Shell.cs"
 mono bad.exe --silent >/dev/null 2>&1; ok "exit 1" [ $? = 1 ]
 ok "old install untouched" installed
 ok "no staging left" clean
